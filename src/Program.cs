@@ -139,7 +139,7 @@ namespace DBDeployAndUpdate
         private static System.Version ParseToDbVersion(string targetVersion)
         {
             var version = System.Version.Parse(targetVersion);
-            return new System.Version(version.Major, version.Minor, version.Build, 0);
+            return new System.Version(version.Major, version.Minor, Math.Max(version.Build, 0), 0);
         }
     }
 }
