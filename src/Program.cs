@@ -94,7 +94,7 @@ namespace DBDeployAndUpdate
             Console.Out.WriteLine($"Init Parameters For Installation - number of parameters in args: {args.Length}");
             // The connection string, version, scripts path and the four broker values are all
             // expected, seven arguments in total.
-            if (args.Length < 7) return;
+            if (args.Length < 7) Environment.Exit(1);
 
             PrintParametersToConsole(args);
             _connectionString = ParseToSqlConnection(args[0]);
