@@ -53,8 +53,7 @@ namespace DBDeployAndUpdate
                 // No command timeout, so the batch is not cut off by the default limit.
                 using (var command = sqlConnection.CreateCommandNoTimeout())
                 {
-                    string queryToExecute = BuildUpdateConfigurationGroupParametersQuery(args);
-                    command.CommandText = queryToExecute;
+                    command.CommandText = BuildUpdateConfigurationGroupParametersQuery(args);
                     command.ExecuteNonQuery();
                 }
 
